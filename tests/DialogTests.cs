@@ -69,4 +69,19 @@ public class DialogTests
 
     Assert.Equal(old, result);
   }
+
+  [Theory]
+  [InlineData(200, null)]
+  [InlineData(199, "Clipboarder")]
+  public void CheckVersion_WarnsOnMismatch_AndTheEngineStarts(int version, string caption)
+  {
+    var bridge = new ClipboarderNet200();
+    string asked = null;
+
+    Assert.Equal(caption, Answer(() => bridge.CheckVersion(version), box => Click(box, "OK")));
+    bridge.Init(new ScriptFunction(a => null), new ScriptFunction(a => asked = (string)a[0]), new ScriptFunction(a => null), "/gadget");
+    bridge.Dispose();
+
+    Assert.Equal("Title", asked);
+  }
 }
