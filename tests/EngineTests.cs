@@ -9,7 +9,7 @@ public class EngineTests
 {
   // Plays the script: starts the engine, applies the settings and stops it; returns what the engine
   // asked and handed back through the script's functions.
-  static Dictionary<string, object> Run(string hotKey1, int useGlass, int useAnimation)
+  static Dictionary<string, object> Run(string hotKey1)
   {
     var calls = new Dictionary<string, object>();
     var bridge = new ClipboarderNet200();
@@ -17,7 +17,7 @@ public class EngineTests
     bridge.Init(new ScriptFunction(a => calls["newSize"] = a[0]),
       new ScriptFunction(a => (string)(calls["localized"] = a[0]) + " text"),
       new ScriptFunction(a => calls[(string)a[0]] = a[1]), "/gadget");
-    bridge.SetSettings(199, 1, 2, hotKey1, 3, "7", 50, 10, useGlass, useAnimation, 1, 0, "Save", 1, "/gadget/a.wav", "firefox", 1);
+    bridge.SetSettings(199, 1, 2, hotKey1, 3, "7", 50, 10, 2, 0, 1, 0, "Save", 1, "/gadget/a.wav", "firefox", 1);
     bridge.Dispose();
     return calls;
   }
@@ -25,7 +25,7 @@ public class EngineTests
   [Fact]
   public void Engine_AsksTitle_ResizesAndWritesSettings()
   {
-    var calls = Run("K", 2, 0);
+    var calls = Run("K");
 
     Assert.Equal("Title", calls["localized"]);
     Assert.Equal(240, calls["newSize"]);
@@ -46,7 +46,7 @@ public class EngineTests
   [InlineData("", "0")]
   public void SetSettings_TurnsHotKeyTextIntoKeyCode(string hotKey, string code)
   {
-    Assert.Equal(code, Run(hotKey, 0, 0)["HotKey1"]);
+    Assert.Equal(code, Run(hotKey)["HotKey1"]);
   }
 
   // Calls the engine's Localized callback with a zeroed native buffer of 3072 chars, as the engine does.

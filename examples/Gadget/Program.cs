@@ -4,7 +4,7 @@ using System.IO;
 using System.Reflection;
 using Clipboarder;
 
-// Plays the gadget script's part: Gadget.exe [version] [HotKey1] [HotKey2] [sound file]
+// Stands for a function object of the gadget's script: the bridge calls its default member.
 [DefaultMember("Call")]
 public class ScriptFunction
 {
@@ -15,6 +15,7 @@ public class ScriptFunction
   public object Call(params object[] args) => body(args);
 }
 
+// Plays the gadget script's part: Gadget.exe [version] [HotKey1] [HotKey2] [sound file]
 static class Program
 {
   static readonly Dictionary<string, string> Texts = new Dictionary<string, string>
