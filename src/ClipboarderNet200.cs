@@ -123,19 +123,21 @@ namespace Clipboarder
 
     public String GetSoundFile(String SoundFile, String SoundFileTitle)
     {
-      var d = new OpenFileDialog();
-      d.InitialDirectory = Path.GetDirectoryName(SoundFile);
-      d.Filter = "*.wav|*.wav|*.*|*.*";
-      d.RestoreDirectory = true;
-      d.Title = SoundFileTitle;
-      if (d.ShowDialog() == DialogResult.OK)
+      using (var d = new OpenFileDialog())
       {
-        return d.FileName;
-      }
-      else
-      {
-        // When the dialog is cancelled, the previous path is returned unchanged.
-        return SoundFile;
+        d.InitialDirectory = Path.GetDirectoryName(SoundFile);
+        d.Filter = "*.wav|*.wav|*.*|*.*";
+        d.RestoreDirectory = true;
+        d.Title = SoundFileTitle;
+        if (d.ShowDialog() == DialogResult.OK)
+        {
+          return d.FileName;
+        }
+        else
+        {
+          // When the dialog is cancelled, the previous path is returned unchanged.
+          return SoundFile;
+        }
       }
     }
 
