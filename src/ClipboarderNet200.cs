@@ -155,7 +155,7 @@ namespace Clipboarder
           Key1 = HotKey1[0];
         } else if (HotKey1[0] == ' ')
         {
-          Key1 = 32;
+          Key1 = (int)Keys.Space;
         }
       }
 
@@ -167,7 +167,7 @@ namespace Clipboarder
           Key2 = HotKey2[0];
         } else if (HotKey2[0] == ' ')
         {
-          Key2 = 32;
+          Key2 = (int)Keys.Space;
         }
       }
       if (Is64)
